@@ -15,6 +15,7 @@ namespace LandeNex
         /// </summary>
         private const string OutputPrefix = "VELVIDOR_FISCAL:";
         private static readonly object OutputLock = new object();
+        private static readonly object StateLock = new object();
         private static IntegrationHub.POSCommunication communication;
         private static volatile bool connected;
         private static string terminalId;
@@ -100,11 +101,14 @@ namespace LandeNex
 
         private static void DeviceStateCallback(bool isConnected, string id)
         {
-            connected = isConnected;
-            // The terminal id and cached fiscal info are cleared on disconnect so status never
-            // reports a stale device.
-            terminalId = isConnected ? id : null;
-            if (!isConnected) fiscalInfo = null;
+            lock (StateLock)
+            {
+                connected = isConnected;
+                // The terminal id and cached fiscal info are cleared on disconnect so status never
+                // reports a stale device.
+                terminalId = isConnected ? id : null;
+                if (!isConnected) fiscalInfo = null;
+            }
             EmitEvent("device-state", StatusPayload());
             if (isConnected)
             {
@@ -139,9 +143,10 @@ namespace LandeNex
             var info = communication.getFiscalInfo();
             if (string.IsNullOrWhiteSpace(info)) throw new InvalidOperationException("Cihaz mali kisim bilgisi dondurmedi.");
             // The parse only checks that the reply is valid JSON before it is cached; an invalid
-            // reply throws here and leaves the previous value in place.
+            // reply throws here and leaves the previous value in place. A device that went away
+            // during the read throws too, so its reply is not cached after the disconnect.
             JToken.Parse(info);
-            fiscalInfo = info;
+            lock (StateLock) { RequireConnection(); fiscalInfo = info; }
         }
 
         private static void RequireConnection()
